@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace LorsaNo {
+    using System;
+    using Xamarin.Forms;
+    
+    
+    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
+    public partial class SettingsPage : global::Xamarin.Forms.ContentPage {
+        
+        private Models.MainData data;
+        
+        public SettingsPage() {
+            this.InitializeComponent();
+            data = App.Database.GetMainData();
+            if (data == null)
+            {
+                data = new Models.MainData();
+            }
+            txtDevice.BindingContext = data;
+            txtDevice.SetBinding(Entry.TextProperty, "DeviceName");
+            txtHostname.BindingContext = data;
+            txtHostname.SetBinding(Entry.TextProperty, "ServerName");
+        }
+        
+        private void Save_Clicked(object sender, EventArgs e)
+        {
+            App.Database.SaveMainDataAsync(data);
+            DisplayAlert("Saved", "Settings saved successfully", "OK");
+        }
+    }
+}
+
+#pragma warning restore 1591
