@@ -1,0 +1,52 @@
+#pragma warning disable 1591
+
+namespace LorsaNo {
+    using System;
+    using System.Threading.Tasks;
+    using Xamarin.Forms;
+    
+    
+    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
+    public partial class TokenPage : global::Xamarin.Forms.ContentPage {
+        
+        public TokenPage()
+        {
+            this.InitializeComponent();
+        }
+
+        private async void RequestPermission_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                var settings = App.Database.GetMainData();
+                var answer = new TaskCompletionSource<string>();
+                Classes.UDPSocket udp = new Classes.UDPSocket();
+                udp.MessageReceived += (s, args) => answer.TrySetResult(udp.Message.Message);
+                //JalvaRia answers the device name with a token, or "0" when it refuses the device
+                udp.Client(settings.ServerName, 8080);
+                udp.Send(settings.DeviceName);
+
+                if (await Task.WhenAny(answer.Task, Task.Delay(5000)) != answer.Task)
+                {
+                    await DisplayAlert("Connection Timeout", "Failed to connect with JalvaRia.", "OK");
+                    return;
+                }
+                if (answer.Task.Result == "0")
+                {
+                    lblInfo.Text = "JalvaRia refused permission for this device";
+                    return;
+                }
+
+                App.Token = answer.Task.Result;
+                await Navigation.PopAsync();
+                await Navigation.PushAsync(new SyncingPage());
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", ex.Message.ToString(), "OK");
+            }
+        }
+    }
+}
+
+#pragma warning restore 1591
