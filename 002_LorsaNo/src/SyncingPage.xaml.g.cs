@@ -47,26 +47,27 @@ namespace LorsaNo {
 
                         StringContent content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
                         var responses = await client.PostAsync("http://" + data.ServerName + ":8080/api/values/PostProducts?token=" + App.Token, content);
+                        string answer = await responses.Content.ReadAsStringAsync();
                         if (responses.StatusCode == System.Net.HttpStatusCode.NotFound)
                         {
-                            if (content.ToString().ToUpper().StartsWith("TARGET"))
+                            if (answer.ToUpper().StartsWith("TARGET"))
                             {
                                 await DisplayAlert("Target Not Found", "Target not on JalvaRia for selected competition.  Make sure JalvaRia is on correct competition", "OK");
                                 break;
                             }
-                            else if (content.ToString().ToUpper().StartsWith("COMPETITOR"))
+                            else if (answer.ToUpper().StartsWith("COMPETITOR"))
                             {
                                 await DisplayAlert("Competitor Not Found", "Competitor (" + results.DayNumber + ") not on JalvaRia for selected competition.  Register Competitor and try again.", "OK");
                                 break;
                             }
-                            else if (content.ToString().ToUpper().StartsWith("SCORING"))
+                            else if (answer.ToUpper().StartsWith("SCORING"))
                             {
                                 await DisplayAlert("Target Layout", "The following scoring are not on JalvaRia " + results.ScoringArea, "OK");
                                 break;
                             }
                             else
                             {
-                                await DisplayAlert("NOT FOUND", content.ToString(), "OK");
+                                await DisplayAlert("NOT FOUND", answer, "OK");
                             }
                             break;
                         }
@@ -80,12 +81,12 @@ namespace LorsaNo {
                             await DisplayAlert("Forbidden", "Connection not allowed.  Please request permission and try again", "OK");
                             App.Token = "";
                             await Navigation.PopAsync();
-                            await Navigation.PushAsync(new TokenPage());
+                            await Application.Current.MainPage.Navigation.PushAsync(new TokenPage());
                             return;
                         }
                         else if (responses.StatusCode != System.Net.HttpStatusCode.OK)
                         {
-                            var reason = responses.Content;
+                            var reason = answer;
                             await DisplayAlert("Failed", reason.ToString(), "OK");
                             break;
                         }
@@ -128,7 +129,7 @@ namespace LorsaNo {
                         DisplayAlert("Forbidden", "You don't have permission to communicate with JalvaRia", "OK");
                         App.Token = "";
                         Navigation.PopAsync();
-                        Navigation.PushAsync(new TokenPage());
+                        Application.Current.MainPage.Navigation.PushAsync(new TokenPage());
                         return;
                     }
 
@@ -151,14 +152,14 @@ namespace LorsaNo {
                     DisplayAlert("Connection Timeout", "Failed to connect with JalvaRia.", "OK");
                     App.Token = "";
                     Navigation.PopAsync();
-                    Navigation.PushAsync(new TokenPage());
+                    Application.Current.MainPage.Navigation.PushAsync(new TokenPage());
                 }
                 catch (Exception ex)
                 {
                     DisplayAlert("Error", ex.Message.ToString(), "OK");
                     App.Token = "";
                     Navigation.PopAsync();
-                    Navigation.PushAsync(new TokenPage());
+                    Application.Current.MainPage.Navigation.PushAsync(new TokenPage());
                 }
             }
 

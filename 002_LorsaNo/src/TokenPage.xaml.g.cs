@@ -39,7 +39,7 @@ namespace LorsaNo {
 
                 App.Token = answer.Task.Result;
                 await Navigation.PopAsync();
-                await Navigation.PushAsync(new SyncingPage());
+                await Application.Current.MainPage.Navigation.PushAsync(new SyncingPage());
             }
             catch (Exception ex)
             {
