@@ -283,7 +283,7 @@ namespace LorsaNo
                 {
                     // Hits are restored from the Tag of the first stored record only. Each area
                     // name is wrapped in pipes, so "|row1|" never matches inside "|row10|".
-                    if (entries.Count > 0 && entries.First().Tag.Contains($"|{score.ScoringArea}|"))
+                    if (entries.Count > 0 && entries.First().Tag?.Contains($"|{score.ScoringArea}|") == true)
                     {
                         score.HasHit = true;
                     }
@@ -303,7 +303,7 @@ namespace LorsaNo
             }
         }
 
-        private void Submit_Clicked(object sender, EventArgs e)
+        private async void Submit_Clicked(object sender, EventArgs e)
         {
             //make sure competitor is entered
             if (txtDayNumber.Text == null || txtDayNumber.Text.Trim() == String.Empty)
@@ -362,14 +362,14 @@ namespace LorsaNo
                     RS.ID = entries.First().ID;
                 }
 
-                App.Database.SaveScoreAsync(RS);
+                await App.Database.SaveScoreAsync(RS);
 
             } else
             {
                 //save each score
                 foreach (EnteredScore sc in scorelist)
                 {
-                    App.Database.SaveScoreAsync(sc);
+                    await App.Database.SaveScoreAsync(sc);
                 }
             }
 
