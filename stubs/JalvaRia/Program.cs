@@ -104,7 +104,7 @@ namespace JalvaRia
             if (!path.EndsWith("/PostProducts", StringComparison.OrdinalIgnoreCase))
                 return (404, "Not found");
 
-            if (taken != name)
+            if (taken != null && taken != name)
                 return (406, "Different competition");
 
             string json;
