@@ -1,0 +1,98 @@
+using System.IO;
+using LorsaNo.Classes;
+using LorsaNo.Models;
+using Xunit;
+
+namespace LorsaNo.Tests
+{
+    public class SyncTests : AppTest, IClassFixture<JalvaRiaStandIn>
+    {
+        readonly JalvaRiaStandIn jalvaRia;
+
+        public SyncTests(JalvaRiaStandIn jalvaRia)
+        {
+            this.jalvaRia = jalvaRia;
+            App.Token = string.Empty;
+            SaveSettings("127.0.0.1", "Phone1");
+        }
+
+        static void SaveScore(EnteredScore score) => App.Database.SaveScoreAsync(score).Wait();
+
+        [Fact]
+        public void PermissionIsGivenToAllowedDevicesOnly()
+        {
+            SaveSettings("127.0.0.1", "Stranger");
+            var refused = Do("1", "1");
+            Assert.StartsWith("== Request Permission", refused);
+            Assert.Contains("JalvaRia refused permission", refused);
+            Assert.Equal(string.Empty, App.Token);
+
+            SaveSettings("127.0.0.1", "Phone1");
+            Assert.StartsWith("== Sync with JalvaRia", Do("1"));
+            Assert.NotEqual(string.Empty, App.Token);
+            Assert.StartsWith("== JalvaRia-Assist Menu", Do("back"));
+        }
+
+        [Fact]
+        public void GetCompetitionSavesItOnTheDeviceAndClearsTheScores()
+        {
+            Do("1", "1");
+            SaveScore(new EnteredScore { TargetId = 1, DayNumber = 11, ScoringArea = "Bull", Shots = 1 });
+
+            Assert.Contains("Information retrieved for: Club Shoot 2026", Do("1"));
+            Assert.Equal(File.ReadAllText(jalvaRia.CompetitionFile), new Adhoc().GetResourceTextFile("competition.xml"));
+            Assert.Empty(App.Database.GetScores());
+        }
+
+        [Fact]
+        public void GetCompetitionNeedsATokenAndAnActiveCompetition()
+        {
+            App.Token = "not-from-jalvaria";
+            var forbidden = Do("1", "1");
+            Assert.Contains("ALERT Forbidden:", forbidden);
+            Assert.Contains("== Request Permission", forbidden);
+            Assert.Equal(string.Empty, App.Token);
+
+            Do("1");
+            File.Delete(jalvaRia.CompetitionFile);
+            try
+            {
+                Assert.Contains("ALERT No Active Competition:", Do("1"));
+            }
+            finally
+            {
+                jalvaRia.RestoreCompetition();
+            }
+        }
+
+        [Fact]
+        public void UploadSendsEveryStoredScore()
+        {
+            Do("1", "1", "1");
+            SaveScore(new EnteredScore { TargetId = 1, DayNumber = 11, ScoringArea = "Bull", Shots = 2, Score = 10 });
+            SaveScore(new EnteredScore { TargetId = 3, DayNumber = 12, Score = 12.5 });
+
+            Assert.Contains("Send 2 of 2", Do("2"));
+            Assert.Equal("score: target 1, day number 11, area Bull, shots 2, score 10", jalvaRia.NextScore());
+            Assert.Equal("score: target 3, day number 12, area , shots 0, score 12.5", jalvaRia.NextScore());
+        }
+
+        [Fact]
+        public void UploadStopsAtAnUnknownCompetitorOrAnotherCompetition()
+        {
+            Do("1", "1", "1");
+            SaveScore(new EnteredScore { TargetId = 1, DayNumber = 99, ScoringArea = "Bull", Shots = 1, Score = 10 });
+            Assert.Contains("ALERT Competitor Not Found: Competitor (99)", Do("2"));
+
+            File.WriteAllText(jalvaRia.CompetitionFile, File.ReadAllText(jalvaRia.CompetitionFile).Replace("Club Shoot 2026", "Autumn Shoot"));
+            try
+            {
+                Assert.Contains("ALERT Different Event:", Do("2"));
+            }
+            finally
+            {
+                jalvaRia.RestoreCompetition();
+            }
+        }
+    }
+}
