@@ -299,6 +299,10 @@ namespace LorsaNo
                         score.Shots = foundEntry.Shots;
                         score.ID = foundEntry.ID;
                     }
+
+                    // A grouping entry shows the stored measurement, or 0 when none is stored.
+                    if (CurrentTargetType == TargetType.Grouping)
+                        score.Score = foundEntry?.Score ?? 0;
                 }
             }
         }

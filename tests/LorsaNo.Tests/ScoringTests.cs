@@ -69,8 +69,10 @@ namespace LorsaNo.Tests
         [Fact]
         public void GroupingSavesTheMeasurementAsTheScore()
         {
-            Do("2", "3", "1 11", "2 12.5", "3");
+            Do("2", "3", "1 11", "2 12.5", "3", "1 12", "2 7", "3");
             Assert.Equal(12.5, App.Database.GetScores(11, 3).Single().Score);
+            Assert.Contains("[2] Entry (): 12.5\n", Do("1 11"));
+            Assert.Contains("[2] Entry (): 0\n", Do("1 13"));
         }
 
         [Fact]
