@@ -105,18 +105,16 @@ namespace LorsaNo {
             }
         }
 
-        private void RetrieveCompetition_Click(object sender, EventArgs e)
+        private async void RetrieveCompetition_Click(object sender, EventArgs e)
         {
             var settings = App.Database.GetMainData();
-            //clear data from database
-            App.Database.ClearScores();
 
             using (var client = new HttpClient())
             {
                 try
                 {
                     client.Timeout = new TimeSpan(0, 0, 5);
-                    var response = client.GetAsync("http://" + settings.ServerName + ":8080/api/values/GetCompetition?token=" + App.Token).Result;
+                    var response = await client.GetAsync("http://" + settings.ServerName + ":8080/api/values/GetCompetition?token=" + App.Token);
                     if (response.StatusCode == System.Net.HttpStatusCode.NotImplemented)
                     {
                         //no active competition
@@ -133,7 +131,7 @@ namespace LorsaNo {
                         return;
                     }
 
-                    string xmlString = response.Content.ReadAsStringAsync().Result;
+                    string xmlString = await response.Content.ReadAsStringAsync();
                     if (xmlString.ToUpper().StartsWith("<COMPETITION"))
                     {
                         System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
@@ -144,10 +142,12 @@ namespace LorsaNo {
                             string sCompetitionName = compList[0].Attributes["name"].InnerText;
                             lblInfo.Text = "Information retrieved for: " + sCompetitionName;
                         }
+                        //clear data from database
+                        App.Database.ClearScores();
                         SaveXML(xmlString);
                     }
                 }
-                catch (System.TimeoutException)
+                catch (System.Threading.Tasks.TaskCanceledException)
                 {
                     DisplayAlert("Connection Timeout", "Failed to connect with JalvaRia.", "OK");
                     App.Token = "";

@@ -48,10 +48,12 @@ namespace LorsaNo.Tests
         public void GetCompetitionNeedsATokenAndAnActiveCompetition()
         {
             App.Token = "not-from-jalvaria";
+            SaveScore(new EnteredScore { TargetId = 1, DayNumber = 11, ScoringArea = "Bull", Shots = 1 });
             var forbidden = Do("1", "1");
             Assert.Contains("ALERT Forbidden:", forbidden);
             Assert.Contains("== Request Permission", forbidden);
             Assert.Equal(string.Empty, App.Token);
+            Assert.NotEmpty(App.Database.GetScores());
 
             Do("1");
             File.Delete(jalvaRia.CompetitionFile);
