@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Threading;
 using LorsaNo.Classes;
 using LorsaNo.Models;
 using Xunit;
@@ -21,8 +24,11 @@ namespace LorsaNo.Tests
         [Fact]
         public void PermissionIsGivenToAllowedDevicesOnly()
         {
+            SaveSettings("127.0.0.2", "Phone1");
+            Assert.Contains("ALERT Connection Timeout:", Do("1", "1"));
+
             SaveSettings("127.0.0.1", "Stranger");
-            var refused = Do("1", "1");
+            var refused = Do("1");
             Assert.StartsWith("== Request Permission", refused);
             Assert.Contains("JalvaRia refused permission", refused);
             Assert.Equal(string.Empty, App.Token);
@@ -65,6 +71,31 @@ namespace LorsaNo.Tests
             {
                 jalvaRia.RestoreCompetition();
             }
+        }
+
+        [Fact]
+        public void UdpSocketsHandOnEachDatagramWhole()
+        {
+            // Enough free pool threads that the next datagram's callback need not wait for this handler.
+            ThreadPool.SetMinThreads(8, 8);
+            var received = new List<string>();
+            var server = new UDPSocket();
+            server.MessageReceived += (s, e) =>
+            {
+                Thread.Sleep(200);
+                lock (received) received.Add(server.Message.Message);
+            };
+            server.BroadcastServer(8089);
+
+            var client = new UDPSocket();
+            client.localAddresses = new List<IPAddress> { IPAddress.IPv6Loopback, IPAddress.Loopback };
+            client.SendBroadCast("broadcast", 8089);
+            Thread.Sleep(100);
+            client.Send("direct", "127.0.0.1", 8089);
+
+            for (int wait = 0; wait < 50 && received.Count < 2; wait++)
+                Thread.Sleep(100);
+            lock (received) Assert.Equal(new[] { "broadcast", "direct" }, received);
         }
 
         [Fact]

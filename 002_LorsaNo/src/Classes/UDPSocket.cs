@@ -115,8 +115,11 @@ namespace LorsaNo.Classes
         {
             foreach (var localAddress in localAddresses)
             {
+                // Only IPv4 addresses have a subnet broadcast.
+                if (localAddress.AddressFamily != AddressFamily.InterNetwork)
+                    continue;
 
-                // Throws if an address has no IPv4 mask, which stops the loop before the remaining
+                // Throws if an IPv4 address has no mask, which stops the loop before the remaining
                 // addresses are sent.
                 var broadAdress = GetBroadcastAddress(localAddress);
 
@@ -129,6 +132,7 @@ namespace LorsaNo.Classes
                 {
                     State so = (State)ar.AsyncState;
                     int bytes = bsocket.EndSend(ar);
+                    bsocket.Close();
                 }, state);
             }
         }
@@ -180,6 +184,7 @@ namespace LorsaNo.Classes
             {
                 State so = (State)ar.AsyncState;
                 int bytes = dSocket.EndSend(ar);
+                dSocket.Close();
             }, state);
         }
 
@@ -190,10 +195,16 @@ namespace LorsaNo.Classes
             socket.BeginReceiveFrom(state.buffer, 0, bufSize, SocketFlags.None, ref epFrom, recv = (ar) =>
             {
                 State so = (State)ar.AsyncState;
-                int bytes = socket.EndReceiveFrom(ar, ref epFrom);
-                // Re-arms before reading the buffer, so a following datagram may overwrite
-                // so.buffer before it is decoded here.
-                socket.BeginReceiveFrom(so.buffer, 0, bufSize, SocketFlags.None, ref epFrom, recv, so);
+                int bytes;
+                try
+                {
+                    bytes = socket.EndReceiveFrom(ar, ref epFrom);
+                }
+                catch (SocketException)
+                {
+                    // Nothing listens at the connected address and port; stop receiving.
+                    return;
+                }
 
                 IPEndPoint iep = epFrom as IPEndPoint;
 
@@ -211,6 +222,9 @@ namespace LorsaNo.Classes
                     handler(this, EventArgs.Empty);
                 }
 
+                // Re-arms only after the handler, so a following datagram cannot overwrite
+                // so.buffer, epFrom or Message while they are still in use.
+                socket.BeginReceiveFrom(so.buffer, 0, bufSize, SocketFlags.None, ref epFrom, recv, so);
             }, state);
         }
 
