@@ -23,9 +23,9 @@ namespace LorsaNo {
             txtHostname.SetBinding(Entry.TextProperty, "ServerName");
         }
         
-        private void Save_Clicked(object sender, EventArgs e)
+        private async void Save_Clicked(object sender, EventArgs e)
         {
-            App.Database.SaveMainDataAsync(data);
+            await App.Database.SaveMainDataAsync(data);
             DisplayAlert("Saved", "Settings saved successfully", "OK");
         }
     }

@@ -12,6 +12,7 @@ namespace LorsaNo.Classes
             // Waits at most 2000 ms; any status other than Success, including a timeout, counts as
             // unreachable.
             var reply = ping.Send(ipaddress, 2000);
+            ping.Dispose();
             if (reply.Status != IPStatus.Success)
                 return false;
 
