@@ -143,7 +143,7 @@ namespace LorsaNo {
                             lblInfo.Text = "Information retrieved for: " + sCompetitionName;
                         }
                         //clear data from database
-                        App.Database.ClearScores();
+                        await App.Database.ClearScores();
                         SaveXML(xmlString);
                     }
                 }
