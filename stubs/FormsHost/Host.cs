@@ -1,5 +1,5 @@
 // FormsHost: a plain stand-in for the phone and for Xamarin.Forms' platform, doing the part that
-// the Android head (001_LorsaNoDroid) does on a phone, which can't be built here. It is no renderer:
+// the Android head (LorsaNo.Droid) does on a phone, which can't be built here. It is no renderer:
 // it gives Xamarin.Forms its platform services, runs all page code on one main thread, creates the
 // real App, answers alerts, and shows the current page as text. Commands: `n` taps button n or
 // flips checkbox n, `n text` types into entry n or sets stepper n, `back` goes back one page.
