@@ -1,12 +1,11 @@
-#pragma warning disable 1591
-
 namespace LorsaNo {
     using System;
     using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class TargetPage : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TargetPage : ContentPage {
         
         public TargetPage() {
             this.InitializeComponent();
@@ -60,5 +59,3 @@ namespace LorsaNo {
         }
     }
 }
-
-#pragma warning restore 1591

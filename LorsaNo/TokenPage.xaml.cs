@@ -1,13 +1,12 @@
-#pragma warning disable 1591
-
 namespace LorsaNo {
     using System;
     using System.Threading.Tasks;
     using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class TokenPage : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TokenPage : ContentPage {
         
         public TokenPage()
         {
@@ -48,5 +47,3 @@ namespace LorsaNo {
         }
     }
 }
-
-#pragma warning restore 1591

@@ -1,14 +1,13 @@
-#pragma warning disable 1591
-
 namespace LorsaNo {
     using System;
     using System.Collections.Generic;
     using System.Net.Http;
     using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class SyncingPage : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SyncingPage : ContentPage {
         
         System.Timers.Timer timer = new System.Timers.Timer();
 
@@ -170,5 +169,3 @@ namespace LorsaNo {
         }
     }
 }
-
-#pragma warning restore 1591

@@ -1,12 +1,11 @@
-#pragma warning disable 1591
-
 namespace LorsaNo {
     using System;
     using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class SettingsPage : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SettingsPage : ContentPage {
         
         private Models.MainData data;
         
@@ -30,5 +29,3 @@ namespace LorsaNo {
         }
     }
 }
-
-#pragma warning restore 1591
