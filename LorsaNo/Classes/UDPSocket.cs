@@ -130,8 +130,7 @@ namespace LorsaNo.Classes
                 byte[] buffer = Encoding.ASCII.GetBytes(message);
                 bsocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, (ar) =>
                 {
-                    State so = (State)ar.AsyncState;
-                    int bytes = bsocket.EndSend(ar);
+                    bsocket.EndSend(ar);
                     bsocket.Close();
                 }, state);
             }
@@ -166,8 +165,7 @@ namespace LorsaNo.Classes
             byte[] data = Encoding.ASCII.GetBytes(text);
             socket.BeginSend(data, 0, data.Length, SocketFlags.None, (ar) =>
             {
-                State so = (State)ar.AsyncState;
-                int bytes = socket.EndSend(ar);
+                socket.EndSend(ar);
             }, state);
         }
 
@@ -182,8 +180,7 @@ namespace LorsaNo.Classes
             dSocket.Connect(IPAddress.Parse(destinationIp), port);
             dSocket.BeginSend(data, 0, data.Length, SocketFlags.None, (ar) =>
             {
-                State so = (State)ar.AsyncState;
-                int bytes = dSocket.EndSend(ar);
+                dSocket.EndSend(ar);
                 dSocket.Close();
             }, state);
         }
