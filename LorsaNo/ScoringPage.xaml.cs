@@ -149,9 +149,7 @@ namespace LorsaNo
 
                     CurrentTargetType = TargetType.ScoringTarget;
 
-                    // viewXml is known to be non-null inside this block, so shots is always a node
-                    // list here.
-                    var shots = viewXml != null ? viewXml.SelectNodes("area") : null;
+                    var shots = viewXml.SelectNodes("area");
 
                     //attempt to create scoring boxes
 
@@ -242,7 +240,7 @@ namespace LorsaNo
 
         private void TxtDayNumber_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string competitiornumber = ((Entry)sender).Text.Trim();
+            string competitornumber = ((Entry)sender).Text.Trim();
 
             Classes.Adhoc adhoc = new Classes.Adhoc();
             string competitionfile = adhoc.GetResourceTextFile("competition.xml");
@@ -250,11 +248,11 @@ namespace LorsaNo
             System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
             xml.LoadXml(competitionfile);
             // The competitor lookup reads the competition file again on every keystroke.
-            var viewXml = xml.GetElementsByTagName("competitor").Cast<System.Xml.XmlNode>().FirstOrDefault(x => x.Attributes["daynumber"].Value == competitiornumber);
+            var viewXml = xml.GetElementsByTagName("competitor").Cast<System.Xml.XmlNode>().FirstOrDefault(x => x.Attributes["daynumber"].Value == competitornumber);
             
             if (viewXml == null)
             {
-                lblUser.Text = $"Competitor {competitiornumber} not on list";
+                lblUser.Text = $"Competitor {competitornumber} not on list";
             }
             else
             {
@@ -264,7 +262,7 @@ namespace LorsaNo
 
             int daynmbr = 0;
             // A day number that is not numeric leaves daynmbr at 0 and looks up scores under 0.
-            int.TryParse(competitiornumber, out daynmbr);
+            int.TryParse(competitornumber, out daynmbr);
 
             var entries = App.Database.GetScores(daynmbr, TargetId);
 
