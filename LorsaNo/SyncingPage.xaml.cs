@@ -85,8 +85,7 @@ namespace LorsaNo {
                         }
                         else if (responses.StatusCode != System.Net.HttpStatusCode.OK)
                         {
-                            var reason = answer;
-                            await DisplayAlert("Failed", reason.ToString(), "OK");
+                            await DisplayAlert("Failed", answer, "OK");
                             break;
                         }
                         else
@@ -155,7 +154,7 @@ namespace LorsaNo {
                 }
                 catch (Exception ex)
                 {
-                    DisplayAlert("Error", ex.Message.ToString(), "OK");
+                    DisplayAlert("Error", ex.Message, "OK");
                     App.Token = "";
                     Navigation.PopAsync();
                     Application.Current.MainPage.Navigation.PushAsync(new TokenPage());

@@ -42,7 +42,7 @@ namespace LorsaNo {
             }
             catch (Exception ex)
             {
-                await DisplayAlert("Error", ex.Message.ToString(), "OK");
+                await DisplayAlert("Error", ex.Message, "OK");
             }
         }
     }

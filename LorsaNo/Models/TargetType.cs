@@ -1,5 +1,3 @@
-using SQLite;
-
 namespace LorsaNo.Models
 {
     /// <summary>
